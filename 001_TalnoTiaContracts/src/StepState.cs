@@ -1,0 +1,16 @@
+namespace TalnoTia.Contracts;
+
+public sealed record StepState(
+    string Tag,
+    string Cabinet,
+    int RatingKw,
+    int RatingKvar,
+    StepCondition Condition);
+
+/// <summary>
+/// Callers may omit EntryCount; it then stays null.
+/// </summary>
+public sealed record RecordStreamStatus(
+    string Stream,
+    bool ExtractionDue,
+    int? EntryCount = null);
