@@ -3,6 +3,8 @@ using System.Text.Json.Serialization;
 
 namespace TalnoTia.Contracts;
 
+public sealed record ApplyStepsIntent(string CommandId, IReadOnlyList<string> Tags) : CommandIntent(CommandId);
+
 public sealed record RequestControlIntent(string CommandId, string RequesterName) : CommandIntent(CommandId);
 
 public sealed record ResumeCycleIntent(string CommandId) : CommandIntent(CommandId);

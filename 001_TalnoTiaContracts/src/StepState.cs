@@ -5,7 +5,7 @@ public sealed record StepState(
     string Cabinet,
     int RatingKw,
     int RatingKvar,
-    StepCondition Condition);
+    StepCondition Condition = StepCondition.Off);
 
 /// <summary>
 /// Callers may omit EntryCount; it then stays null.

@@ -1,5 +1,4 @@
 using System.Globalization;
-using TalnoTia.Contracts.Logging;
 
 namespace TalnoTia.CoreHMI.Logging;
 

@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Threading;
 using Microsoft.Extensions.Options;
-using TalnoTia.Contracts.Logging;
 
 namespace TalnoTia.CoreHMI.Logging;
 

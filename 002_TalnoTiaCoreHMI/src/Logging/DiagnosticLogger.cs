@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using TalnoTia.Contracts.Logging;
 
 namespace TalnoTia.CoreHMI.Logging;
 
@@ -150,7 +149,9 @@ public sealed class DiagnosticLogger : ILogger
             // The dictionary is created lazily, so a template with no arguments yields null rather
             // than an empty bag.
             fields ??= new Dictionary<string, object?>(StringComparer.Ordinal);
-            fields[pair.Key] = pair.Value;
+            // Plain values are kept as they are and anything else as its text, since one value the
+            // serializer cannot write (a Type, say) would lose the whole batch it is flushed in.
+            fields[pair.Key] = pair.Value is null or string or bool or IFormattable ? pair.Value : pair.Value.ToString();
         }
 
         return fields;

@@ -56,8 +56,7 @@ public static class DiagnosticLoggingExtensions
         builder.Services.AddOptions<ProtectedStoreOptions>(ProtectedStoreOptions.AuditSectionName)
             .Bind(builder.Configuration.GetSection(ProtectedStoreOptions.AuditSectionName))
             .Configure(o => o.FileName = string.IsNullOrWhiteSpace(o.FileName) ? "audit" : o.FileName);
-        // Same pattern as audit; without the fallback both stores would share the class default
-        // name "audit".
+        // Same pattern as audit, so each store keeps to monthly files of its own name.
         builder.Services.AddOptions<ProtectedStoreOptions>(ProtectedStoreOptions.AlarmSectionName)
             .Bind(builder.Configuration.GetSection(ProtectedStoreOptions.AlarmSectionName))
             .Configure(o => o.FileName = string.IsNullOrWhiteSpace(o.FileName) ? "alarm" : o.FileName);

@@ -15,8 +15,8 @@ public sealed class ProtectedStoreOptions
     /// <summary>Directory the record files are written under.</summary>
     public string Directory { get; set; } = "logs";
 
-    /// <summary>Base name of the live file.</summary>
-    public string FileName { get; set; } = "audit";
+    /// <summary>Base name of the live file; left blank, each store takes its own default name.</summary>
+    public string FileName { get; set; } = string.Empty;
 
     /// <summary>Entry count after which an extraction pass becomes due. Default 10,000 entries.</summary>
     public int ExtractionDueAtEntries { get; set; } = 10_000;

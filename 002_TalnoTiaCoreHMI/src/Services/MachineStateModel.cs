@@ -31,7 +31,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     private readonly double _installedKw;
     private readonly double _installedKvar;
 
-    private OperatingMode _mode = OperatingMode.EngageSteps; // power-on state.
+    private OperatingMode _mode = OperatingMode.Step; // power-on state.
     private bool _master;
     private string _holder = "Panel";
     private string? _pendingRequester;
@@ -129,6 +129,9 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
 
             if (_runningCycle is not null && !_cyclePaused)
             {
+                // Sampled as Execute samples it, so a stage change or the cycle's end drives the
+                // sag, the load-on timer and the fan run-on too.
+                double beforeKw = EngagedKw();
                 _cycleStageElapsed += elapsed.TotalSeconds;
                 // Loops rather than advancing once, so a long tick can cross several short stages;
                 // the leftover seconds carry into the next stage. EndCycle nulls _runningCycle,
@@ -149,6 +152,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
                         EndCycle();
                     }
                 }
+                RecordLoadChange(beforeKw, EngagedKw());
             }
 
             // With no GLS state the accumulator is held at zero, so enabling GLS later does not
@@ -189,7 +193,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
                 return new CommandAck(
                     intent?.CommandId ?? string.Empty,
                     CommandOutcome.Rejected,
-                    CommandRejectReason.InvalidCommand);
+                    CommandRejectReason.MalformedCommand);
             }
 
             // A repeated CommandId returns the first recorded ack without re-running the handler,
@@ -267,7 +271,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         ShedAllLoadIntent c => ShedAllLoad(c),
         RequestControlIntent c => RequestControl(c),
         GrantControlIntent c => GrantControl(c),
-        _ => Reject(intent.CommandId, CommandRejectReason.InvalidCommand),
+        _ => Reject(intent.CommandId, CommandRejectReason.MalformedCommand),
     };
 
     private CommandAck SetMaster(SetMasterIntent intent)
@@ -276,9 +280,9 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         {
             // Master cannot come on while the bus reads outside ±5% — the machine rejects
             // it exactly as it would on a dead or under-voltage supply.
-            return Reject(intent.CommandId, CommandRejectReason.VoltageOutOfTolerance);
+            return Reject(intent.CommandId, CommandRejectReason.VoltageDeviation);
         }
-        // Switching master off always succeeds and sheds every non-broken step; only switching it
+        // Switching master off always succeeds and sheds every step not in fault; only switching it
         // on is voltage-checked.
         _master = intent.Master;
         if (!_master)
@@ -292,14 +296,14 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (!Enum.IsDefined(intent.Mode))
         {
-            return Reject(intent.CommandId, CommandRejectReason.ConditionsNotMet);
+            return Reject(intent.CommandId, CommandRejectReason.ModeNotLegal);
         }
 
         // A mode change while load is engaged is rejected rather than shedding the load
         // first. Same-mode and unloaded changes still accept.
         if (intent.Mode != _mode && EngagedKw() + EngagedKvar() > 0)
         {
-            return Reject(intent.CommandId, CommandRejectReason.Modified);
+            return Reject(intent.CommandId, CommandRejectReason.RequiresStopped);
         }
 
         _mode = intent.Mode;
@@ -310,11 +314,11 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (!_master)
         {
-            return Reject(intent.CommandId, CommandRejectReason.NotPermitted);
+            return Reject(intent.CommandId, CommandRejectReason.InterlocksNotSatisfied);
         }
-        if (_mode != OperatingMode.LoadBank)
+        if (_mode != OperatingMode.Manual)
         {
-            return Reject(intent.CommandId, CommandRejectReason.ConditionsNotMet);
+            return Reject(intent.CommandId, CommandRejectReason.ModeNotLegal);
         }
 
         DateTimeOffset now = _time.GetUtcNow();
@@ -326,7 +330,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
             return Reject(intent.CommandId, CommandRejectReason.RateLimited);
         }
 
-        // Values beyond installed capacity are clamped; the ack then reports Modified with the
+        // Values beyond installed capacity are clamped; the ack then reports Clamped with the
         // clamped kW and kvar so the caller sees what was actually applied.
         LoadClamp.Result result = LoadClamp.Apply(
             intent.Kw, intent.Kvar, _installedKw, _installedKvar);
@@ -337,7 +341,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         // window unchanged.
         _lastSetLoadUtc = _time.GetUtcNow();
         return result.WasClamped
-            ? new CommandAck(intent.CommandId, CommandOutcome.Modified, null, result.Kw, result.Kvar)
+            ? new CommandAck(intent.CommandId, CommandOutcome.Clamped, null, result.Kw, result.Kvar)
             : Accept(intent.CommandId);
     }
 
@@ -347,11 +351,11 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (!_master)
         {
-            return Reject(intent.CommandId, CommandRejectReason.NotPermitted);
+            return Reject(intent.CommandId, CommandRejectReason.InterlocksNotSatisfied);
         }
-        if (_mode != OperatingMode.ManualCycle)
+        if (_mode != OperatingMode.Cycle)
         {
-            return Reject(intent.CommandId, CommandRejectReason.ConditionsNotMet);
+            return Reject(intent.CommandId, CommandRejectReason.ModeNotLegal);
         }
 
         CycleDefinition? definition = _library.GetAll()
@@ -375,7 +379,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (_runningCycle is null || _cyclePaused)
         {
-            return Reject(intent.CommandId, CommandRejectReason.InvalidCycleState);
+            return Reject(intent.CommandId, CommandRejectReason.NoCycleRunning);
         }
         _cyclePaused = true;
         return Accept(intent.CommandId);
@@ -385,7 +389,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (_runningCycle is null || !_cyclePaused)
         {
-            return Reject(intent.CommandId, CommandRejectReason.InvalidCycleState);
+            return Reject(intent.CommandId, CommandRejectReason.NoCycleRunning);
         }
         _cyclePaused = false;
         return Accept(intent.CommandId);
@@ -395,7 +399,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (_runningCycle is null)
         {
-            return Reject(intent.CommandId, CommandRejectReason.InvalidCycleState);
+            return Reject(intent.CommandId, CommandRejectReason.NoCycleRunning);
         }
         EndCycle();
         return Accept(intent.CommandId);
@@ -437,13 +441,13 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         }
         CycleStage stage = _runningCycle.Stages[_cycleStage];
         return new CycleState(
-            IsRunning: !_cyclePaused,
-            IsPaused: _cyclePaused,
-            StageIndex: _cycleStage,
-            StageCount: _runningCycle.Stages.Count,
-            StageElapsedSeconds: _cycleStageElapsed,
-            StageDurationSeconds: stage.DurationSeconds,
-            Name: _runningCycle.Name,
+            Running: !_cyclePaused,
+            Paused: _cyclePaused,
+            StepIndex: _cycleStage,
+            StepCount: _runningCycle.Stages.Count,
+            StepElapsedSeconds: _cycleStageElapsed,
+            StepDurationSeconds: stage.DurationSeconds,
+            CycleName: _runningCycle.Name,
             StageKw: stage.Kw,
             StageKvar: stage.Kvar);
     }
@@ -452,15 +456,15 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (!_master)
         {
-            return Reject(intent.CommandId, CommandRejectReason.NotPermitted);
+            return Reject(intent.CommandId, CommandRejectReason.InterlocksNotSatisfied);
         }
-        if (_mode != OperatingMode.EngageSteps)
+        if (_mode != OperatingMode.Step)
         {
-            return Reject(intent.CommandId, CommandRejectReason.ConditionsNotMet);
+            return Reject(intent.CommandId, CommandRejectReason.ModeNotLegal);
         }
         if (intent.Tags is null)
         {
-            return Reject(intent.CommandId, CommandRejectReason.InvalidCommand);
+            return Reject(intent.CommandId, CommandRejectReason.MalformedCommand);
         }
 
         // Every tag is validated before any state changes, so one unknown or null tag rejects the
@@ -469,22 +473,22 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         {
             if (tag is null || !_conditions.ContainsKey(tag))
             {
-                return Reject(intent.CommandId, CommandRejectReason.UnknownTag);
+                return Reject(intent.CommandId, CommandRejectReason.UnknownStep);
             }
         }
 
-        // The request is a full replacement: listed tags engage, all others drop to available.
+        // The request is a full replacement: listed tags engage, all others drop to off.
         // Duplicate tags collapse, and an empty list sheds all load.
         HashSet<string> requested = new(intent.Tags, StringComparer.Ordinal);
         foreach (string tag in _conditions.Keys.ToList())
         {
-            // Broken steps keep their condition even when requested, so the commanded figures
+            // Fault steps keep their condition even when requested, so the commanded figures
             // below can fall short of the request.
-            if (_conditions[tag] == StepCondition.Broken)
+            if (_conditions[tag] == StepCondition.Fault)
             {
                 continue;
             }
-            _conditions[tag] = requested.Contains(tag) ? StepCondition.Engaged : StepCondition.Available;
+            _conditions[tag] = requested.Contains(tag) ? StepCondition.Engaged : StepCondition.Off;
         }
 
         // In step mode the commanded figures follow what actually engaged rather than being set
@@ -504,7 +508,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         if (string.IsNullOrWhiteSpace(intent.RequesterName))
         {
-            return Reject(intent.CommandId, CommandRejectReason.InvalidCommand);
+            return Reject(intent.CommandId, CommandRejectReason.MalformedCommand);
         }
         if (string.Equals(intent.RequesterName, _holder, StringComparison.Ordinal))
         {
@@ -523,7 +527,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         if (_pendingRequester is null ||
             !string.Equals(_pendingRequester, intent.RequesterName, StringComparison.Ordinal))
         {
-            return Reject(intent.CommandId, CommandRejectReason.StaleCondition);
+            return Reject(intent.CommandId, CommandRejectReason.NoPendingRequest);
         }
         if (intent.Granted)
         {
@@ -553,9 +557,9 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     {
         foreach (string tag in _conditions.Keys.ToList())
         {
-            if (_conditions[tag] != StepCondition.Broken)
+            if (_conditions[tag] != StepCondition.Fault)
             {
-                _conditions[tag] = StepCondition.Available;
+                _conditions[tag] = StepCondition.Off;
             }
         }
 
@@ -565,13 +569,13 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
 
     private void EngageToCommanded()
     {
-        // Every non-broken step is reset first, then engagement is rebuilt from scratch for the
+        // Every step not in fault is reset first, then engagement is rebuilt from scratch for the
         // commanded kW and kvar.
         foreach (string tag in _conditions.Keys.ToList())
         {
-            if (_conditions[tag] != StepCondition.Broken)
+            if (_conditions[tag] != StepCondition.Fault)
             {
-                _conditions[tag] = StepCondition.Available;
+                _conditions[tag] = StepCondition.Off;
             }
         }
 
@@ -593,7 +597,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         {
             // A step already engaged by the kW pass is still checked here and can be counted
             // toward the kvar target again.
-            if (_conditions[step.Tag] != StepCondition.Broken && rating(step) <= remaining)
+            if (_conditions[step.Tag] != StepCondition.Fault && rating(step) <= remaining)
             {
                 _conditions[step.Tag] = StepCondition.Engaged;
                 remaining -= rating(step);
