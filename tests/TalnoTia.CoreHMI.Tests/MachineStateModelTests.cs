@@ -12,8 +12,6 @@ public sealed class MachineStateModelTests
         new(new R256874MachineDefinition(), _clock, new FixedRandom(noise),
             cycleLibrary: cycles.Length > 0 ? new InMemoryCycleLibrary(cycles) : null);
 
-    private static CommandRejectReason? Reason(CommandAck ack) => ack.Reason;
-
     [Fact]
     public void Gls_RegulatesEvery1200MsOfTicksAndAHandoverClearsIt()
     {
@@ -77,7 +75,7 @@ public sealed class MachineStateModelTests
         Assert.Equal(CommandOutcome.Accepted, model.Execute(new SetLoadIntent("3", 1000, 0)).Outcome);
 
         _clock.Advance(TimeSpan.FromSeconds(30));
-        Assert.Equal(CommandRejectReason.RateLimited, Reason(model.Execute(new SetLoadIntent("4", 500, 0))));
+        Assert.Equal(CommandRejectReason.RateLimited, model.Execute(new SetLoadIntent("4", 500, 0)).Reason);
 
         _clock.Advance(TimeSpan.FromSeconds(30));
         Assert.Equal(CommandOutcome.Accepted, model.Execute(new SetLoadIntent("5", 500, 0)).Outcome);
@@ -97,7 +95,7 @@ public sealed class MachineStateModelTests
         Assert.DoesNotContain(model.GetSnapshot().Steps, s => s.Condition == StepCondition.Engaged);
 
         model.Execute(new SetModeIntent("4", OperatingMode.Manual));
-        Assert.Equal(CommandRejectReason.ModeNotLegal, Reason(model.Execute(new ApplyStepsIntent("5", ["R13"]))));
+        Assert.Equal(CommandRejectReason.ModeNotLegal, model.Execute(new ApplyStepsIntent("5", ["R13"])).Reason);
     }
 
     [Fact]
@@ -105,7 +103,7 @@ public sealed class MachineStateModelTests
     {
         var model = NewModel(cycles: new CycleDefinition("c", "C", [new(500, 0, 10), new(1000, 420, 10)]));
         model.Execute(new SetModeIntent("1", OperatingMode.Cycle));
-        Assert.Equal(CommandRejectReason.InterlocksNotSatisfied, Reason(model.Execute(new StartCycleIntent("2", "c"))));
+        Assert.Equal(CommandRejectReason.InterlocksNotSatisfied, model.Execute(new StartCycleIntent("2", "c")).Reason);
         model.Execute(new SetMasterIntent("3", true));
         model.Execute(new StartCycleIntent("4", "c"));
 
@@ -118,7 +116,7 @@ public sealed class MachineStateModelTests
         model.Execute(new PauseCycleIntent("5"));
         model.Tick(TimeSpan.FromSeconds(100));
         Assert.Equal(2.0, model.GetSnapshot().Cycle.StepElapsedSeconds);
-        Assert.Equal(CommandRejectReason.NoCycleRunning, Reason(model.Execute(new PauseCycleIntent("6"))));
+        Assert.Equal(CommandRejectReason.NoCycleRunning, model.Execute(new PauseCycleIntent("6")).Reason);
         model.Execute(new ResumeCycleIntent("7"));
 
         _clock.Advance(TimeSpan.FromSeconds(20));
@@ -139,7 +137,7 @@ public sealed class MachineStateModelTests
 
         model.Execute(new RequestControlIntent("2", "A"));
         model.Execute(new RequestControlIntent("3", "B"));
-        Assert.Equal(CommandRejectReason.NoPendingRequest, Reason(model.Execute(new GrantControlIntent("4", "A", true))));
+        Assert.Equal(CommandRejectReason.NoPendingRequest, model.Execute(new GrantControlIntent("4", "A", true)).Reason);
 
         Assert.Equal(CommandOutcome.Accepted, model.Execute(new GrantControlIntent("5", "B", false)).Outcome);
         var control = model.GetSnapshot().Control;
@@ -152,12 +150,12 @@ public sealed class MachineStateModelTests
     {
         var model = NewModel();
         model.Execute(new SetModeIntent("1", OperatingMode.Manual));
-        Assert.Equal(CommandRejectReason.InterlocksNotSatisfied, Reason(model.Execute(new SetLoadIntent("2", 100, 0))));
+        Assert.Equal(CommandRejectReason.InterlocksNotSatisfied, model.Execute(new SetLoadIntent("2", 100, 0)).Reason);
         model.Execute(new SetMasterIntent("3", true));
-        Assert.Equal(CommandRejectReason.InterlocksNotSatisfied, Reason(model.Execute(new SetLoadIntent("2", 100, 0))));
+        Assert.Equal(CommandRejectReason.InterlocksNotSatisfied, model.Execute(new SetLoadIntent("2", 100, 0)).Reason);
         Assert.Equal(0, model.GetSnapshot().Load.AchievedKw);
 
-        Assert.Equal(CommandRejectReason.MalformedCommand, Reason(model.Execute(new ShedAllLoadIntent(" "))));
+        Assert.Equal(CommandRejectReason.MalformedCommand, model.Execute(new ShedAllLoadIntent(" ")).Reason);
 
         var ledger = new CommandLedger(2);
         foreach (var id in new[] { "a", "b", "c" })
