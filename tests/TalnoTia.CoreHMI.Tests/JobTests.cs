@@ -305,7 +305,8 @@ public sealed class JobTests
         WriteEntries(service.Root, "audit-202603.jsonl",
             new AuditEntry(march, LogStream.Audit, "op", "SET_LOAD", "load", "100", "0", "ACCEPTED", null));
         WriteEntries(service.Root, "alarm-202601.jsonl",
-            new AlarmHistoryEntry(january, LogStream.AlarmHistory, "OVERTEMP", AlarmTier.Fault, AlarmTransition.Raised));
+            new AlarmHistoryEntry(january, LogStream.AlarmHistory, "OVERTEMP", AlarmTier.Fault, AlarmTransition.Raised),
+            new AlarmHistoryEntry(january.AddDays(10), LogStream.AlarmHistory, "OVERTEMP", AlarmTier.Fault, AlarmTransition.Cleared));
         const string cutoff = "\"olderThanUtc\":\"2026-02-01T00:00:00Z\"";
 
         var audit = await Extract(service, "{\"stream\":\"Audit\"," + cutoff + "}");
@@ -318,8 +319,12 @@ public sealed class JobTests
         Assert.Equal(2, left.Count);
         Assert.Contains(left, l => l.Contains(AuditLog.TrimAction));
 
+        // Two extractions in a row each keep a file of their own.
+        var first = await Extract(service, "{\"stream\":\"AlarmHistory\",\"olderThanUtc\":\"2026-01-10T00:00:00Z\"}");
         var alarms = await Extract(service, "{\"stream\":\"AlarmHistory\"," + cutoff + "}");
         Assert.True(alarms.GetProperty("deleted").GetBoolean());
+        Assert.Contains("\"raised\"", File.ReadAllText(first.GetProperty("destination").GetString()!));
+        Assert.Contains("\"cleared\"", File.ReadAllText(alarms.GetProperty("destination").GetString()!));
         var again = await Extract(service, "{\"stream\":\"AlarmHistory\"," + cutoff + "}");
         Assert.Equal("NOTHING_IN_RANGE", again.GetProperty("reason").GetString());
 

@@ -83,6 +83,27 @@ public sealed class MachineStateModelTests
     }
 
     [Fact]
+    public void SetLoad_CountsTheKvarOfStepsEngagedForKw()
+    {
+        var model = new MachineStateModel(new MixedSteps(), _clock, new FixedRandom(0));
+        model.Execute(new SetModeIntent("1", OperatingMode.Manual));
+        model.Execute(new SetMasterIntent("2", true));
+        // A's 30 kvar leaves 20 to fill, which C alone meets.
+        model.Execute(new SetLoadIntent("3", 100, 50));
+        var load = model.GetSnapshot().Load;
+        Assert.Equal((100, 50), (load.AchievedKw, load.AchievedKvar));
+    }
+
+    /// <summary>A step rated for both kW and kvar beside kvar-only ones.</summary>
+    private sealed class MixedSteps : IMachineDefinition
+    {
+        public IReadOnlyList<StepState> Steps { get; } = [new("A", "C1", 100, 30), new("B", "C1", 0, 50), new("C", "C1", 0, 20)];
+        public double RatedKw => 100;
+        public double RatedKvar => 100;
+        public double OperatingVoltage => 415;
+    }
+
+    [Fact]
     public void ApplySteps_ReplacesTheWholeSetAndOnlyInStepMode()
     {
         var model = NewModel();
@@ -126,6 +147,13 @@ public sealed class MachineStateModelTests
         Assert.Equal(0, ended.Load.AchievedKw);
         Assert.Equal(0, ended.LoadOnSeconds);
         Assert.Equal(20, ended.Fan!.RunOnSeconds);
+
+        // Master off ends the cycle, so the next stage does not engage load again.
+        model.Execute(new StartCycleIntent("8", "c"));
+        model.Execute(new SetMasterIntent("9", false));
+        model.Tick(TimeSpan.FromSeconds(12));
+        Assert.Null(model.GetSnapshot().Cycle);
+        Assert.Equal(0, model.GetSnapshot().Load.AchievedKw);
     }
 
     [Fact]

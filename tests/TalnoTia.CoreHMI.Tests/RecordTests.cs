@@ -31,6 +31,13 @@ public sealed class RecordTests : IDisposable
         Assert.Equal("CLOCK_NOT_TRUSTED", refused.Reason);
         Assert.Equal(3, store.Count());
 
+        // A write error while the kept entry is filed again leaves every entry in the store.
+        var blocked = Directory.CreateDirectory(Path.Combine(_root, "logs", "audit-202603.jsonl"));
+        var failed = Store(new SaneClockTrust(TimeProvider.System)).Extract(At(2, 1).TimestampUtc, destination);
+        Assert.Equal("EXPORT_FAILED", failed.Reason);
+        Assert.Equal(3, store.Count());
+        blocked.Delete();
+
         var result = Store(new SaneClockTrust(TimeProvider.System)).Extract(At(2, 1).TimestampUtc, destination);
         Assert.True(result.Deleted);
         Assert.Equal(2, result.EntryCount);

@@ -53,9 +53,9 @@ public static class RecordEndpoints
                 // The directory is created on every call, and creating one that already exists
                 // does nothing, so the first extraction needs no setup.
                 Directory.CreateDirectory(destination);
-                // Second-resolution UTC stamp, for example 20240101T120000Z; two extractions of
-                // the same stream within one second produce the same file name.
-                var stamp = DateTimeOffset.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
+                // UTC stamp to the tick, for example 20240101T1200000000000Z, so two extractions of
+                // the same stream within one second each get a file of their own.
+                var stamp = DateTimeOffset.UtcNow.ToString("yyyyMMdd'T'HHmmssfffffff'Z'", CultureInfo.InvariantCulture);
 
                 // Stream names match ordinally, so "audit" in lower case falls through to the
                 // unknown-stream problem.

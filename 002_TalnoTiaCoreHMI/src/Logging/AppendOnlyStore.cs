@@ -114,8 +114,8 @@ public sealed class AppendOnlyStore<T> where T : class
                     return new ExtractionResult(extracted.Count, destination, false, "EXPORT_VERIFICATION_FAILED");
                 }
 
-                // The store is rewritten only after verification. If the rewrite throws partway,
-                // the result reports EXPORT_FAILED even though the export file exists.
+                // The store is rewritten only after verification. If the rewrite throws, the result
+                // reports EXPORT_FAILED and the store's files hold every entry still.
                 Retain(all.Where(e => _timestampOf(e) > olderThanUtc).ToList());
                 return new ExtractionResult(extracted.Count, destination, true, null);
             }
@@ -181,21 +181,27 @@ public sealed class AppendOnlyStore<T> where T : class
         var directory = ResolveDirectory();
         var fileName = _options.CurrentValue.FileName;
 
-        // Every monthly file is deleted before the kept entries are rewritten. A crash between
-        // these steps loses the kept entries, which remain only in memory.
-        foreach (var file in Directory.GetFiles(directory, fileName + "-*.jsonl"))
-        {
-            File.Delete(file);
-        }
-
-        // Entries are regrouped by their own UTC month. Months with no kept entries get no file.
+        // Entries are regrouped by their own UTC month and written beside the store first, so a
+        // write error leaves every monthly file as it was.
+        var rewritten = new List<string>();
         foreach (var month in keep.GroupBy(e => _timestampOf(e).UtcDateTime.ToString("yyyyMM", CultureInfo.InvariantCulture)))
         {
             var path = Path.Combine(directory, fileName + "-" + month.Key + ".jsonl");
             File.WriteAllLines(
-                path,
+                path + ".tmp",
                 month.Select(e => JsonSerializer.Serialize(e, DiagnosticLogJson.Options)),
                 new UTF8Encoding(false));
+            rewritten.Add(path);
+        }
+
+        // Each rewritten month then replaces its file; months with no kept entries lose theirs.
+        foreach (var path in rewritten)
+        {
+            File.Move(path + ".tmp", path, overwrite: true);
+        }
+        foreach (var file in Directory.GetFiles(directory, fileName + "-*.jsonl").Except(rewritten))
+        {
+            File.Delete(file);
         }
     }
 }

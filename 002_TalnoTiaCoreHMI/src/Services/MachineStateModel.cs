@@ -282,12 +282,13 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
             // it exactly as it would on a dead or under-voltage supply.
             return Reject(intent.CommandId, CommandRejectReason.VoltageDeviation);
         }
-        // Switching master off always succeeds and sheds every step not in fault; only switching it
-        // on is voltage-checked.
+        // Switching master off always succeeds, sheds every step not in fault and ends a running
+        // cycle, so no later stage re-engages load; only switching it on is voltage-checked.
         _master = intent.Master;
         if (!_master)
         {
             ShedEverything();
+            EndCycle();
         }
         return Accept(intent.CommandId);
     }
@@ -426,8 +427,8 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         _cycleStage = -1;
         _cycleStageElapsed = 0;
         _cyclePaused = false;
-        // Ending a cycle, whether by completion or stop, drops commanded load to zero and sheds
-        // the steps the cycle engaged.
+        // Ending a cycle, whether by completion, stop or master off, drops commanded load to zero
+        // and sheds the steps the cycle engaged.
         _commandedKw = 0;
         _commandedKvar = 0;
         EngageToCommanded();
@@ -580,9 +581,9 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         }
 
         // kW and kvar are filled separately; a step rated for both engages in the kW pass and
-        // still counts toward engaged kvar.
+        // its kvar is taken off the kvar target.
         Fill(s => s.RatingKw > 0, _commandedKw, s => s.RatingKw);
-        Fill(s => s.RatingKvar > 0, _commandedKvar, s => s.RatingKvar);
+        Fill(s => s.RatingKvar > 0, _commandedKvar - EngagedKvar(), s => s.RatingKvar);
     }
 
     private void Fill(Func<StepState, bool> matches, double target, Func<StepState, int> rating)
@@ -595,9 +596,9 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
             .Where(matches)
             .OrderByDescending(rating))
         {
-            // A step already engaged by the kW pass is still checked here and can be counted
-            // toward the kvar target again.
-            if (_conditions[step.Tag] != StepCondition.Fault && rating(step) <= remaining)
+            // Only steps still off engage, so a step already engaged by the kW pass is not
+            // counted toward the kvar target again.
+            if (_conditions[step.Tag] == StepCondition.Off && rating(step) <= remaining)
             {
                 _conditions[step.Tag] = StepCondition.Engaged;
                 remaining -= rating(step);
