@@ -32,13 +32,13 @@ public sealed class RecordTests : IDisposable
         Assert.Equal(3, store.Count());
 
         // A write error while the kept entry is filed again leaves every entry in the store.
+        var trusted = Store(new SaneClockTrust(TimeProvider.System));
         var blocked = Directory.CreateDirectory(Path.Combine(_root, "logs", "audit-202603.jsonl"));
-        var failed = Store(new SaneClockTrust(TimeProvider.System)).Extract(At(2, 1).TimestampUtc, destination);
-        Assert.Equal("EXPORT_FAILED", failed.Reason);
+        Assert.Equal("EXPORT_FAILED", trusted.Extract(At(2, 1).TimestampUtc, destination).Reason);
         Assert.Equal(3, store.Count());
         blocked.Delete();
 
-        var result = Store(new SaneClockTrust(TimeProvider.System)).Extract(At(2, 1).TimestampUtc, destination);
+        var result = trusted.Extract(At(2, 1).TimestampUtc, destination);
         Assert.True(result.Deleted);
         Assert.Equal(2, result.EntryCount);
         Assert.Equal([At(3, 5)], store.ReadAll());
