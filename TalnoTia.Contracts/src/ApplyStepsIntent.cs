@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record ApplyStepsIntent(string CommandId, IReadOnlyList<string> Tags) : CommandIntent(CommandId);

@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record RequestControlIntent(string CommandId, string RequesterName) : CommandIntent(CommandId);

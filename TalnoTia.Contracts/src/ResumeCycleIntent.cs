@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record ResumeCycleIntent(string CommandId) : CommandIntent(CommandId);

@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record SetMasterIntent(string CommandId, bool Master) : CommandIntent(CommandId);

@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record SetModeIntent(string CommandId, OperatingMode Mode) : CommandIntent(CommandId);

@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record ShedAllLoadIntent(string CommandId) : CommandIntent(CommandId);

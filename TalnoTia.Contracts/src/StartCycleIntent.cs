@@ -1,0 +1,3 @@
+namespace TalnoTia.Contracts;
+
+public sealed record StartCycleIntent(string CommandId, string CycleId) : CommandIntent(CommandId);
