@@ -6,11 +6,3 @@ public sealed record StepState(
     int RatingKw,
     int RatingKvar,
     StepCondition Condition = StepCondition.Off);
-
-/// <summary>
-/// Callers may omit EntryCount; it then stays null.
-/// </summary>
-public sealed record RecordStreamStatus(
-    string Stream,
-    bool ExtractionDue,
-    int? EntryCount = null);
