@@ -87,7 +87,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
             double engagedKw = EngagedKw();
             double engagedKvar = EngagedKvar();
             return new MachineSnapshot(
-                "2.4.0",
+                SnapshotContract.SchemaVersion,
                 now,
                 _mode,
                 _master,
