@@ -29,7 +29,7 @@ public static class PanelLogEndpoints
         {
             // Checked before writing, so exactly 100 entries are written at most; the 101st and
             // later are counted as never seen.
-            if (accepted >= 100)
+            if (accepted >= PanelLogLimits.MaxEntriesPerBatch)
                 break;
 
             Write(entry, loggerFactory);
@@ -43,7 +43,7 @@ public static class PanelLogEndpoints
     {
         // The panel's own categories are kept under a "Panel." prefix, so the
         // panel shows up as its own group when filtering by category.
-        var category = "Panel." + PanelLogLimits.Clamp(entry.Category, 128, "Unknown");
+        var category = PanelLogLimits.CategoryPrefix + PanelLogLimits.Clamp(entry.Category, PanelLogLimits.MaxKeyLength, "Unknown");
         var logger = loggerFactory.CreateLogger(category);
 
         // Information is the fallback for Information itself and for any level value outside the
@@ -60,8 +60,8 @@ public static class PanelLogEndpoints
 
         // Every panel string is clamped before it reaches the log: 128 characters for names and
         // codes, 2000 for messages and field values.
-        var eventCode = PanelLogLimits.Clamp(entry.EventCode, 128, "PANEL_UNSPECIFIED");
-        var message = PanelLogLimits.Clamp(entry.Message, 2000, string.Empty);
+        var eventCode = PanelLogLimits.Clamp(entry.EventCode, PanelLogLimits.MaxKeyLength, "PANEL_UNSPECIFIED");
+        var message = PanelLogLimits.Clamp(entry.Message, PanelLogLimits.MaxMessageLength, string.Empty);
 
         // The origin is a property, so the log can answer "what came from the panel".
         var properties = new List<KeyValuePair<string, object?>>
@@ -78,8 +78,8 @@ public static class PanelLogEndpoints
         if (entry.Fields != null)
             foreach (var field in entry.Fields)
                 properties.Add(new KeyValuePair<string, object?>(
-                    PanelLogLimits.Clamp(field.Key, 128, "field"),
-                    PanelLogLimits.Clamp(field.Value, 2000, string.Empty)));
+                    PanelLogLimits.Clamp(field.Key, PanelLogLimits.MaxKeyLength, "field"),
+                    PanelLogLimits.Clamp(field.Value, PanelLogLimits.MaxMessageLength, string.Empty)));
 
         // The message template is the panel's own string, passed as data rather
         // than parsed: a panel message that happens to contain "{0}" must not be
