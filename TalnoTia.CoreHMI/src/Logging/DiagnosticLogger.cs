@@ -39,8 +39,7 @@ public sealed class DiagnosticLogger : ILogger
             return false;
         }
 
-        DiagnosticLevel mapped = Map(logLevel);
-        return mapped >= EffectiveMinimum();
+        return Map(logLevel) >= EffectiveMinimum();
     }
 
     public void Log<TState>(

@@ -60,8 +60,8 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         {
             _conditions[step.Tag] = step.Condition;
         }
-        _installedKw = definition.Steps.Sum(static s => (double)s.RatingKw);
-        _installedKvar = definition.Steps.Sum(static s => (double)s.RatingKvar);
+        _installedKw = definition.Steps.Sum(static s => s.RatingKw);
+        _installedKvar = definition.Steps.Sum(static s => s.RatingKvar);
         _library = cycleLibrary ?? new InMemoryCycleLibrary(CycleSeed.Default(definition));
     }
 
@@ -236,9 +236,7 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
         // outright instead of adding to it.
         if (Math.Abs(delta) >= 1.0)
         {
-            (double volts, double hertz) excursion = TransientResponse.Excursion(delta, _definition.RatedKw);
-            _sagVolts = excursion.volts;
-            _sagHertz = excursion.hertz;
+            (_sagVolts, _sagHertz) = TransientResponse.Excursion(delta, _definition.RatedKw);
         }
         // Load counts as on if any kW or kvar is engaged, so a kvar-only load still keeps the
         // load-on timer running.
@@ -322,11 +320,9 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
             return Reject(intent.CommandId, CommandRejectReason.ModeNotLegal);
         }
 
-        DateTimeOffset now = _time.GetUtcNow();
         // The limit is measured from the last accepted set-load; rejected attempts never touch
         // _lastSetLoadUtc and so never extend the wait.
-        double? readySeconds = SetLoadReadySeconds(now);
-        if (readySeconds is not null)
+        if (SetLoadReadySeconds(_time.GetUtcNow()) is not null)
         {
             return Reject(intent.CommandId, CommandRejectReason.RateLimited);
         }
@@ -607,10 +603,10 @@ public sealed class MachineStateModel : ISnapshotProvider, ICommandExecutor
     }
 
     private double EngagedKw() =>
-        _definition.Steps.Where(IsEngaged).Sum(static s => (double)s.RatingKw);
+        _definition.Steps.Where(IsEngaged).Sum(static s => s.RatingKw);
 
     private double EngagedKvar() =>
-        _definition.Steps.Where(IsEngaged).Sum(static s => (double)s.RatingKvar);
+        _definition.Steps.Where(IsEngaged).Sum(static s => s.RatingKvar);
 
     private int LoadOnSeconds(DateTimeOffset now) =>
         _loadOnSince is null ? 0 : (int)(now - _loadOnSince.Value).TotalSeconds;
