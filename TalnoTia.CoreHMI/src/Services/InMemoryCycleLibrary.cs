@@ -10,9 +10,8 @@ namespace TalnoTia.CoreHMI.Services;
 /// it on.
 /// </summary>
 /// <remarks>
-/// The lock holds the reference, not the collection — the same snapshot discipline
-/// <c>InMemoryCapabilityStore</c> uses — and <see cref="Replace"/> copies on the way in, as the contract
-/// asks: the caller keeps its model list and its validation dictionary, and the copy is what ships to
+/// The lock holds the reference, not the collection, and <see cref="Replace"/> copies on the way in,
+/// as the contract asks: the caller keeps its model list and its validation dictionary, and the copy is what ships to
 /// clients, so an in-flight building keeps its snapshot while an edit lands.
 /// </remarks>
 public sealed class InMemoryCycleLibrary : ICycleLibrary
